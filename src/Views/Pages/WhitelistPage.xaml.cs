@@ -1,0 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+using ValleNor.Launcher.ViewModels;
+
+namespace ValleNor.Launcher.Views.Pages;
+
+public partial class WhitelistPage : UserControl
+{
+    public WhitelistPage()
+    {
+        InitializeComponent();
+    }
+}
