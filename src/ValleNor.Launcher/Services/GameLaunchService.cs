@@ -35,7 +35,7 @@ public sealed class GameLaunchService
     /// Sign-in is verified first, then the whitelist is read. A player the whitelist denies
     /// gets no connection; FiveM itself is started only after these checks.
     /// </summary>
-    public async Task<FiveMServerAddress?> LaunchFiveMAsync(FiveMServerAddress? siteAddress, CancellationToken cancellationToken)
+    public async Task<FiveMServerAddress?> LaunchFiveMAsync(FiveMServerAddress? siteAddress, CancellationToken cancellationToken = default)
     {
         _logger.Info("Play button clicked. Launching through FiveM.");
 

@@ -9,8 +9,8 @@ internal static class HttpsRequestService
         HttpClient client,
         Uri uri,
         HttpCompletionOption completionOption,
-        Action<HttpRequestMessage>? configureRequest,
-        CancellationToken cancellationToken)
+        Action<HttpRequestMessage>? configureRequest = null,
+        CancellationToken cancellationToken = default)
     {
         if (uri.Scheme != Uri.UriSchemeHttps)
         {

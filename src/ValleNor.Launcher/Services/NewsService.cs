@@ -14,7 +14,7 @@ public sealed class NewsService
     private const int MaxResponseBytes = 256 * 1024;
 
     private readonly LoggingService _logger;
-    private readonly Uri _siteBaseUrl = new("https://news-portal.example/");
+    private readonly Uri _siteBaseUrl = SiteDefaults.BaseAddress;
     private readonly JsonSerializerOptions _jsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     public NewsService(LoggingService logger)
@@ -121,7 +121,7 @@ public sealed class NewsService
         }
     }
 
-    private static async Task<string?> ReadLimitedAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    internal static async Task<string?> ReadLimitedAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         if (response.Content.Headers.ContentLength > MaxResponseBytes)
         {

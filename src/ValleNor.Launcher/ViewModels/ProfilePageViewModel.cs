@@ -96,7 +96,7 @@ public sealed class ProfilePageViewModel : BaseViewModel
 
     private void Apply(AccountCallResult<AccountProfile> result)
     {
-        if (result.Status != AccountCallStatus.Success)
+        if (result.Status != AccountCallStatus.Ok)
         {
             Fail(result.Message ?? "Не удалось загрузить данные профиля.");
             return;

@@ -31,7 +31,7 @@ public sealed class AccountService
         _logger = logger;
     }
 
-    public async Task RestoreAsync(CancellationToken cancellationToken)
+    public async Task RestoreAsync(CancellationToken cancellationToken = default)
     {
         var stored = _store.Load();
         if (stored is null)
@@ -62,7 +62,7 @@ public sealed class AccountService
         }
     }
 
-    public async Task<string?> LoginAsync(string login, string password, CancellationToken cancellationToken)
+    public async Task<string?> LoginAsync(string login, string password, CancellationToken cancellationToken = default)
     {
         var result = await _client.LoginAsync(login.Trim(), password, cancellationToken);
         if (result.Status != AccountCallStatus.Ok)
@@ -78,7 +78,7 @@ public sealed class AccountService
         return null;
     }
 
-    public async Task LogoutAsync(CancellationToken cancellationToken)
+    public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
         var token = _token;
 
@@ -134,7 +134,7 @@ public sealed class AccountService
     }
 
     /// <summary>Re-reads the account's white list standing and feeds it to the launcher.</summary>
-    public async Task<AccountCallResult<WhitelistState>> RefreshWhitelistAsync(CancellationToken cancellationToken)
+    public async Task<AccountCallResult<WhitelistState>> RefreshWhitelistAsync(CancellationToken cancellationToken = default)
     {
         if (_token is null)
         {
@@ -146,7 +146,7 @@ public sealed class AccountService
     }
 
     /// <summary>Submits an application and feeds the resulting state in; returns the error text, or null.</summary>
-    public async Task<string?> SubmitWhitelistAsync(WhitelistApplication application, CancellationToken cancellationToken)
+    public async Task<string?> SubmitWhitelistAsync(WhitelistApplication application, CancellationToken cancellationToken = default)
     {
         if (_token is null)
         {

@@ -37,7 +37,7 @@ namespace ValleNor.Launcher.Services.DaysGone
             _ticketHandoff = new DgmpTicketHandoff(logger);
         }
 
-        public async Task<string> LaunchAsync(string serverAddress, Action<string> progress, CancellationToken cancellationToken)
+        public async Task<string> LaunchAsync(string serverAddress, Action<string> progress, CancellationToken cancellationToken = default)
         {
             _logger.Info("Play button clicked. Launching Days Gone (dgmp client).");
             string win64;
@@ -594,9 +594,9 @@ namespace ValleNor.Launcher.Services.DaysGone
             _logger = logger;
         }
 
-        public static DgmpHandoffResponse Decide(string method, string path, string? origin)
+        public static DgmpHandoffResponse Decide(string method, string path, string? origin, string expectedPath = Path)
         {
-            if (path != "/dgmp/join-ticket" || method != "GET")
+            if (path != expectedPath || method != "GET")
             {
                 return DgmpHandoffResponse.NotFound;
             }
@@ -621,7 +621,7 @@ namespace ValleNor.Launcher.Services.DaysGone
 
                 HttpListener listener;
                 listener = new HttpListener();
-                listener.Prefixes.Add($"http://127.0.0.1:{47801}/");
+                listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
                 listener.Start();
                 _listener = listener;
                 Task.Run(() => ServeAsync(listener));

@@ -1,0 +1,8 @@
+namespace ValleNor.Launcher.Services.Update;
+
+public enum UpdateStage
+{
+    Preparing,
+    Downloading,
+    Verifying,
+}
