@@ -11,13 +11,16 @@ public sealed class NewsTests
     private static readonly Uri Site = new("https://vallenor.test/");
 
     [Fact]
-    public async Task FetchedNewsIsCachedAndLoadedFromTheCache()
+    public async Task BundledNewsUntilFetchedNewsIsCached()
     {
         var service = new NewsService(Shared.Logger);
+        File.Delete(Path.Combine(AppPaths.LauncherDirectory, "news-cache.json"));
 
+        var bundled = await service.LoadLocalAsync();
         var fetched = await service.FetchFromSiteAsync();
         var local = await service.LoadLocalAsync();
 
+        Assert.Equal("launcher-1-3", bundled[0].Id);
         Assert.NotNull(fetched);
         Assert.Equal(4, fetched.Count);
         Assert.Equal("winter-fair", fetched[0].Id);
