@@ -31,15 +31,16 @@ public sealed class LauncherUpdateModel(Version current) : BaseViewModel
     public void Offer(Version? latest, Uri? downloadUrl)
     {
         var newer = latest is not null && downloadUrl is not null && latest > Current;
-        if (newer == IsAvailable && latest == LatestVersion)
+        var (version, url) = newer ? (latest, downloadUrl) : (null, null);
+        if (version == LatestVersion && url == DownloadUrl)
         {
             return;
         }
 
-        LatestVersion = newer ? latest : null;
-        DownloadUrl = newer ? downloadUrl : null;
+        LatestVersion = version;
+        DownloadUrl = url;
         Progress = 0;
-        Text = newer ? $"Доступна версия {latest!.Major}.{latest.Minor}.{latest.Build}" : string.Empty;
+        Text = version is null ? string.Empty : $"Доступна версия {version.Major}.{version.Minor}.{version.Build}";
         OnPropertyChanged(nameof(LatestVersion));
         OnPropertyChanged(nameof(DownloadUrl));
         OnPropertyChanged(nameof(IsAvailable));
