@@ -1,10 +1,10 @@
 // Stand-in for the ValleNor site, used for local runs and tests of the launcher.
 // It is NOT the real site: accounts, server status and news come from site-data.json,
-// everything else (sessions, join tickets, white-list applications) lives in memory
+// everything else (sessions, white-list state changes) lives in memory
 // and is gone when the process stops.
 //
 // Start: dotnet run --project stubs/site -- --urls https://localhost:5443
-// Data:  site-data.json next to the binary, or the file named by VALLENOR_SITE_DATA.
+// Data:  site-data.json next to the binary.
 
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -17,17 +17,13 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 
 var jsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
-var dataPath = Environment.GetEnvironmentVariable("VALLENOR_SITE_DATA") is { Length: > 0 } customPath
-    ? Path.GetFullPath(customPath)
-    : Path.Combine(AppContext.BaseDirectory, "site-data.json");
+var dataPath = Path.Combine(AppContext.BaseDirectory, "site-data.json");
 var data = LoadData(dataPath);
 var launcherVersion = Version.Parse(data.Launcher.Version);
 var newsJson = data.News.GetRawText();
 
 // In-memory state.
 var sessions = new ConcurrentDictionary<string, Account>();      // bearer token -> account
-var tickets = new ConcurrentDictionary<string, IssuedTicket>();  // join ticket -> who got it, when
-var applications = new ConcurrentDictionary<string, WhitelistApplication>(); // account id -> last application
 var whitelist = new ConcurrentDictionary<string, WhitelistState>(data.Accounts.ToDictionary(a => a.Id, a => a.Whitelist));
 var whitelistLock = new Lock(); // makes "check status, then submit" atomic per process
 var launcherPackage = new Lazy<byte[]>(() => BuildLauncherPackage(launcherVersion, newsJson));
@@ -160,7 +156,6 @@ secured.MapPost("whitelist", async (HttpContext context) =>
             return Error(400, "Вы уже в белом списке.");
         }
 
-        applications[account.Id] = form with { CharacterName = characterName, SubmittedAt = DateTimeOffset.UtcNow };
         var updated = current with { Status = "pending", Reason = null, Note = null };
         whitelist[account.Id] = updated;
         app.Logger.LogInformation("White-list application from {Nick}: {Character}", account.Nick, characterName);
@@ -178,7 +173,6 @@ secured.MapPost("join-ticket", (HttpContext context) =>
     }
 
     var ticket = RandomNumberGenerator.GetHexString(64, lowercase: true);
-    tickets[ticket] = new IssuedTicket(account.Id, DateTimeOffset.UtcNow);
     return Results.Json(new { ticket });
 });
 
@@ -304,11 +298,6 @@ sealed record Character(
 
 sealed record LoginRequest(string? Login, string? Password);
 
-sealed record WhitelistApplication(string? CharacterName, int Age, string? Experience, string? About)
-{
-    public DateTimeOffset SubmittedAt { get; init; }
-}
+sealed record WhitelistApplication(string? CharacterName, int Age, string? Experience, string? About);
 
 sealed record Session(string Token, Account Account);
-
-sealed record IssuedTicket(string AccountId, DateTimeOffset IssuedAt);

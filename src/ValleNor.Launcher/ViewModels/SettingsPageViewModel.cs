@@ -87,6 +87,7 @@ public sealed class SettingsPageViewModel : BaseViewModel
         CheckUpdatesCommand = refreshCommand;
 
         Update.PropertyChanged += (_, _) => OnPropertyChanged(nameof(UpdateText));
+        Update.PropertyChanged += (_, _) => OnPropertyChanged(nameof(HasUpdate));
     }
 
     public LauncherUpdateModel Update { get; }

@@ -1,4 +1,4 @@
-# Stand-in for the dgmp client's prepare step: the real Days Gone multiplayer client is not part of
+﻿# Stand-in for the dgmp client's prepare step: the real Days Gone multiplayer client is not part of
 # this repository. It builds runtime\ beside this script, a linked copy of the game that the launcher
 # starts with the mod: folders are junctions and files hard links (copied only across drives), so the
 # game is never copied in full and its own folder is left untouched.
