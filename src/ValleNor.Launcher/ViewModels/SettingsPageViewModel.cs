@@ -86,8 +86,11 @@ public sealed class SettingsPageViewModel : BaseViewModel
             new System.Diagnostics.ProcessStartInfo("https://rp-portal.example/") { UseShellExecute = true })?.Dispose());
         CheckUpdatesCommand = refreshCommand;
 
-        Update.PropertyChanged += (_, _) => OnPropertyChanged(nameof(UpdateText));
-        Update.PropertyChanged += (_, _) => OnPropertyChanged(nameof(HasUpdate));
+        Update.PropertyChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(UpdateText));
+            OnPropertyChanged(nameof(HasUpdate));
+        };
     }
 
     public LauncherUpdateModel Update { get; }
