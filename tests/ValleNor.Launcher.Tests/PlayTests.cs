@@ -53,6 +53,17 @@ public sealed class PlayTests
         await Assert.ThrowsAsync<HttpRequestException>(() => Http.GetAsync(url));
     }
 
+    [Fact]
+    public async Task HandoffAnswers503WhenTheSiteTimesOut()
+    {
+        using var handoff = new DgmpTicketHandoff(Shared.Logger);
+        handoff.Open(_ => Task.FromCanceled<string?>(new CancellationToken(true)));
+
+        var response = await Http.GetAsync($"http://127.0.0.1:{DgmpTicketHandoff.Port}{DgmpTicketHandoff.Path}");
+
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
+    }
+
     [Theory]
     [InlineData("play.vallenor.test:30125", "play.vallenor.test:30125")]
     [InlineData(" play.vallenor.test ", "play.vallenor.test:30120")]

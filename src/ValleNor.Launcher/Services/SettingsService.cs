@@ -34,7 +34,16 @@ public sealed class SettingsService
                          ?? new LauncherSettingsModel();
 
             _logger.Info("Settings loaded.");
-            await SaveAsync(loaded);
+            try
+            {
+                await SaveAsync(loaded);
+            }
+            catch (IOException exception)
+            {
+                // The loaded values stay good even when they cannot be written back right now.
+                _logger.Warning($"Settings could not be rewritten: {exception.Message}");
+            }
+
             return loaded;
         }
         catch (Exception exception) when (exception is JsonException or IOException)

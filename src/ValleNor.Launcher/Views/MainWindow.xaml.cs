@@ -57,6 +57,7 @@ public partial class MainWindow : Window
         if (settings.WindowMaximized)
         {
             WindowState = WindowState.Maximized;
+            Frame.Margin = SystemParameters.WindowResizeBorderThickness;
         }
     }
 

@@ -75,6 +75,11 @@ public sealed partial class DgmpTicketHandoff
         catch (Exception ex) when (ex is HttpListenerException or IOException or ObjectDisposedException or OperationCanceledException)
         {
             _logger.Warning($"Join ticket handoff on port {_port} failed: {ex.Message}");
+            if (ex is OperationCanceledException)
+            {
+                // Only the issue call takes a token: the site gave no ticket in time.
+                response.StatusCode = 503;
+            }
         }
         finally
         {

@@ -275,6 +275,11 @@ namespace ValleNor.Launcher.Services.DaysGone
                     throw new InvalidOperationException(("Подготовка игры не удалась. " + detail).Trim());
                 }
             }
+            catch (OperationCanceledException)
+            {
+                process.Kill(entireProcessTree: true);
+                throw;
+            }
             finally
             {
                 process?.Dispose();
@@ -850,7 +855,8 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         private static IEnumerable<string> EnumerateLibraries()
         {
-            if (!(Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam")?.GetValue("SteamPath") is string text) || string.IsNullOrWhiteSpace(text))
+            using RegistryKey steamKey = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam");
+            if (!(steamKey?.GetValue("SteamPath") is string text) || string.IsNullOrWhiteSpace(text))
             {
                 yield break;
             }

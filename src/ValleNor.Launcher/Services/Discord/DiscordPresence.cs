@@ -167,7 +167,7 @@ public sealed class DiscordPresence : IDisposable
 				_logger.Info($"Discord presence connected (pipe {number}).");
 				return pipe;
 			}
-			catch (Exception ex) when (ex is TimeoutException or IOException or InvalidOperationException)
+			catch (Exception ex) when (ex is TimeoutException or IOException or InvalidOperationException or OperationCanceledException)
 			{
 				pipe.Dispose();
 			}
