@@ -2,12 +2,15 @@ using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using ValleNor.Launcher.Infrastructure;
+using ValleNor.Launcher.Models;
+using ValleNor.Launcher.Services.Account;
 
 namespace ValleNor.Launcher.Services.DaysGone
 {
     public sealed class DaysGoneLaunchService
     {
-        private readonly ValleNor.Launcher.Services.Account.AccountService _accounts;
+        private readonly AccountService _accounts;
 
         private readonly LauncherDialogService _dialogService;
 
@@ -15,11 +18,11 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         private readonly DgmpTicketHandoff _ticketHandoff;
 
-        public event Action GameStarted;
+        public event Action? GameStarted;
 
-        public event Action GameExited;
+        public event Action? GameExited;
 
-        public DaysGoneLaunchService(ValleNor.Launcher.Services.Account.AccountService accounts, LauncherDialogService dialogService, LoggingService logger)
+        public DaysGoneLaunchService(AccountService accounts, LauncherDialogService dialogService, LoggingService logger)
         {
             _accounts = accounts;
             _dialogService = dialogService;
@@ -27,14 +30,13 @@ namespace ValleNor.Launcher.Services.DaysGone
             _ticketHandoff = new DgmpTicketHandoff(logger);
         }
 
-        public async Task<string> LaunchAsync(string serverAddress, Action<string> progress, CancellationToken cancellationToken = default)
+        public async Task<string?> LaunchAsync(string serverAddress, Action<string> progress, CancellationToken cancellationToken = default)
         {
             _logger.Info("Play button clicked. Launching Days Gone (dgmp client).");
-            string win64;
-            win64 = GameLocation.Resolve();
+            string? win64 = GameLocation.Resolve();
             if (win64 == null)
             {
-                _dialogService.Show("Days Gone не найден", "Не удалось найти игру автоматически. Сейчас откроется окно: укажите файл DaysGone.exe (папка игры → BendGame → Binaries → Win64).", ValleNor.Launcher.Models.DialogType.Warning);
+                _dialogService.Show("Days Gone не найден", "Не удалось найти игру автоматически. Сейчас откроется окно: укажите файл DaysGone.exe (папка игры → BendGame → Binaries → Win64).", DialogType.Warning);
                 win64 = GameLocation.Ask();
                 if (win64 == null)
                 {
@@ -43,137 +45,113 @@ namespace ValleNor.Launcher.Services.DaysGone
                 }
             }
 
-            global::ValleNor.Launcher.Services.Account.AccountCallResult<global::ValleNor.Launcher.Services.Account.AccountUser> accountCallResult;
-            accountCallResult = await _accounts.VerifyAsync(cancellationToken);
-            if (accountCallResult.Status != global::ValleNor.Launcher.Services.Account.AccountCallStatus.Ok)
+            AccountCallResult<AccountUser> account = await _accounts.VerifyAsync(cancellationToken);
+            if (account.Status != AccountCallStatus.Ok)
             {
-                _dialogService.Show("Не удалось войти на сервер", accountCallResult.Message ?? "Попробуйте ещё раз.", ValleNor.Launcher.Models.DialogType.Warning);
+                _dialogService.Show("Не удалось войти на сервер", account.Message ?? "Попробуйте ещё раз.", DialogType.Warning);
                 return null;
             }
 
-            global::ValleNor.Launcher.Services.Account.AccountCallResult<global::ValleNor.Launcher.Services.Account.WhitelistState> accountCallResult2;
-            accountCallResult2 = await _accounts.RefreshWhitelistAsync(cancellationToken);
-            if (accountCallResult2.Status == global::ValleNor.Launcher.Services.Account.AccountCallStatus.Ok && !accountCallResult2.Value.Allowed)
+            AccountCallResult<WhitelistState> whitelist = await _accounts.RefreshWhitelistAsync(cancellationToken);
+            if (whitelist.Status == AccountCallStatus.Ok && !whitelist.Value!.Allowed)
             {
-                _logger.Info($"Launch stopped: whitelist status is {accountCallResult2.Value.Status}.");
+                _logger.Info($"Launch stopped: whitelist status is {whitelist.Value.Status}.");
                 return null;
             }
 
-            global::ValleNor.Launcher.Services.Account.AccountCallResult<string> firstTicket;
-            firstTicket = await _accounts.RequestJoinTicketAsync(cancellationToken);
-            if (firstTicket.Status != global::ValleNor.Launcher.Services.Account.AccountCallStatus.Ok)
+            AccountCallResult<string> firstTicket = await _accounts.RequestJoinTicketAsync(cancellationToken);
+            if (firstTicket.Status != AccountCallStatus.Ok)
             {
                 _logger.Info($"Launch stopped: no join ticket ({firstTicket.Status}).");
-                _dialogService.Show("Не удалось войти на сервер", firstTicket.Message ?? "Не удалось получить пропуск на сервер.", ValleNor.Launcher.Models.DialogType.Warning);
+                _dialogService.Show("Не удалось войти на сервер", firstTicket.Message ?? "Не удалось получить пропуск на сервер.", DialogType.Warning);
                 return null;
             }
 
-            string text;
-            int num;
-            if (!TrySplitAddress(serverAddress, out text, out num))
+            if (!TrySplitAddress(serverAddress, out string host, out int port))
             {
                 _logger.Warning("Invalid Days Gone server address: '" + serverAddress + "'.");
-                _dialogService.Show("Некорректный адрес сервера", "Адрес сервера Days Gone неверный. Попробуйте позже.", ValleNor.Launcher.Models.DialogType.Warning);
+                _dialogService.Show("Некорректный адрес сервера", "Адрес сервера Days Gone неверный. Попробуйте позже.", DialogType.Warning);
                 return null;
             }
 
             if (win64.Contains("\\steamapps\\", StringComparison.OrdinalIgnoreCase) && Process.GetProcessesByName("steam").Length == 0)
             {
-                _dialogService.Show("Steam не запущен", "Days Gone проверяет лицензию через Steam. Запустите Steam и нажмите «Играть» снова.", ValleNor.Launcher.Models.DialogType.Warning);
+                _dialogService.Show("Steam не запущен", "Days Gone проверяет лицензию через Steam. Запустите Steam и нажмите «Играть» снова.", DialogType.Warning);
                 return null;
             }
 
             if (Process.GetProcessesByName("DaysGone").Length != 0)
             {
-                _dialogService.Show("Days Gone уже запущена", "Закройте игру и нажмите «Играть» снова: мод подключается только при запуске из лаунчера.", ValleNor.Launcher.Models.DialogType.Warning);
+                _dialogService.Show("Days Gone уже запущена", "Закройте игру и нажмите «Играть» снова: мод подключается только при запуске из лаунчера.", DialogType.Warning);
                 return null;
             }
 
             try
             {
-                string text2;
-                text2 = Path.GetFullPath(Path.Combine(win64, "..", "..", ".."));
+                string gameRoot = Path.GetFullPath(Path.Combine(win64, "..", "..", ".."));
                 progress("Установка клиента...");
                 InstallClient();
                 RemoveOldLoader(win64);
                 progress("Подготовка файлов игры...");
-                await PrepareAsync(text2, cancellationToken);
+                await PrepareAsync(gameRoot, cancellationToken);
                 progress("Запуск игры...");
                 try
                 {
-                    _ticketHandoff.Open(async (CancellationToken ct) =>
+                    _ticketHandoff.Open(async ct =>
                     {
-                        global::ValleNor.Launcher.Services.Account.AccountCallResult<string> accountCallResult3 = await _accounts.RequestJoinTicketAsync(ct);
-                        return accountCallResult3.Status == global::ValleNor.Launcher.Services.Account.AccountCallStatus.Ok ? accountCallResult3.Value : null;
+                        AccountCallResult<string> ticket = await _accounts.RequestJoinTicketAsync(ct);
+                        return ticket.Status == AccountCallStatus.Ok ? ticket.Value : null;
                     });
                 }
                 catch (HttpListenerException ex)
                 {
-                    _logger.Error($"dgmp ticket handoff could not listen on 127.0.0.1:{47801}.", ex);
-                    _dialogService.Show("Порт занят", $"Лаунчеру нужен локальный порт {47801}, но его занимает другая программа. Закройте её и попробуйте снова.", ValleNor.Launcher.Models.DialogType.Error);
+                    _logger.Error($"dgmp ticket handoff could not listen on 127.0.0.1:{DgmpTicketHandoff.Port}.", ex);
+                    _dialogService.Show("Порт занят", $"Лаунчеру нужен локальный порт {DgmpTicketHandoff.Port}, но его занимает другая программа. Закройте её и попробуйте снова.", DialogType.Error);
                     return null;
                 }
 
-                StartGame(text, num, DgmpNick.From(accountCallResult.Value.Username), firstTicket.Value);
+                StartGame(host, port, DgmpNick.From(account.Value!.Username), firstTicket.Value!);
                 GameStarted?.Invoke();
                 return serverAddress;
             }
-            catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException || ex2 is InvalidOperationException || ex2 is System.ComponentModel.Win32Exception || ex2 is OperationCanceledException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception || ex is OperationCanceledException)
             {
                 _ticketHandoff.Close();
-                _logger.Error("Days Gone launch failed.", ex2);
-                string text3;
-                text3 = ((!(ex2 is UnauthorizedAccessException)) ? string.Empty : "\n\nПроверьте, что игра закрыта, и добавьте папку %LOCALAPPDATA%\\ValleNor в исключения антивируса (Защитника Windows).");
-                _dialogService.Show("Не удалось подготовить игру", ex2.Message + text3 + "\nПодробности записаны в журнал.", ValleNor.Launcher.Models.DialogType.Error);
+                _logger.Error("Days Gone launch failed.", ex);
+                string hint = ex is UnauthorizedAccessException ? "\n\nПроверьте, что игра закрыта, и добавьте папку %LOCALAPPDATA%\\ValleNor в исключения антивируса (Защитника Windows)." : string.Empty;
+                _dialogService.Show("Не удалось подготовить игру", ex.Message + hint + "\nПодробности записаны в журнал.", DialogType.Error);
                 return null;
             }
         }
 
         private void InstallClient()
         {
-            string text;
-            text = Path.Combine(AppContext.BaseDirectory, "DaysGoneMP", "dgmp");
-            if (!Directory.Exists(text))
+            string sourceDirectory = Path.Combine(AppContext.BaseDirectory, "DaysGoneMP", "dgmp");
+            if (!Directory.Exists(sourceDirectory))
             {
                 throw new IOException("В лаунчере нет файлов клиента (папка DaysGoneMP\\dgmp). Переустановите лаунчер.");
             }
 
-            string dgmpDirectory;
-            dgmpDirectory = ValleNor.Launcher.Infrastructure.AppPaths.DgmpDirectory;
+            string dgmpDirectory = AppPaths.DgmpDirectory;
             Directory.CreateDirectory(dgmpDirectory);
             Directory.CreateDirectory(Path.Combine(dgmpDirectory, "logs"));
-            int num;
-            num = 0;
-            IEnumerator<string> enumerator;
-            enumerator = Directory.EnumerateFiles(text, "*", SearchOption.AllDirectories).GetEnumerator();
-            try
+            int installed = 0;
+            foreach (string source in Directory.EnumerateFiles(sourceDirectory, "*", SearchOption.AllDirectories))
             {
-                while (enumerator.MoveNext())
+                string relativePath = Path.GetRelativePath(sourceDirectory, source);
+                string target = Path.Combine(dgmpDirectory, relativePath);
+                bool isSettingsFile = relativePath.Equals("DGMP.ini", StringComparison.OrdinalIgnoreCase) || relativePath.Equals("editor.ini", StringComparison.OrdinalIgnoreCase);
+                if (!File.Exists(target) || (!isSettingsFile && !SameContent(source, target)))
                 {
-                    string current;
-                    current = enumerator.Current;
-                    string text2;
-                    text2 = Path.GetRelativePath(text, current);
-                    string text3;
-                    text3 = Path.Combine(dgmpDirectory, text2);
-                    bool flag;
-                    flag = text2.Equals("DGMP.ini", StringComparison.OrdinalIgnoreCase) || text2.Equals("editor.ini", StringComparison.OrdinalIgnoreCase);
-                    if (!File.Exists(text3) || (!flag && !SameContent(current, text3)))
-                    {
-                        Directory.CreateDirectory(Path.GetDirectoryName(text3));
-                        CopyReplacing(current, text3);
-                        num++;
-                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    CopyReplacing(source, target);
+                    installed++;
                 }
             }
-            finally
-            {
-                enumerator?.Dispose();
-            }
 
-            if (num > 0)
+            if (installed > 0)
             {
-                _logger.Info($"dgmp client: {num} file(s) installed into '{dgmpDirectory}'.");
+                _logger.Info($"dgmp client: {installed} file(s) installed into '{dgmpDirectory}'.");
             }
         }
 
@@ -181,36 +159,31 @@ namespace ValleNor.Launcher.Services.DaysGone
         {
             try
             {
-                string text;
-                text = Path.Combine(win64, "dwmapi.dll");
-                if (File.Exists(text) && IsOurOldLoader(text))
+                string loader = Path.Combine(win64, "dwmapi.dll");
+                if (File.Exists(loader) && IsOurOldLoader(loader))
                 {
-                    File.SetAttributes(text, FileAttributes.Normal);
-                    File.Delete(text);
-                    string text2;
-                    text2 = text + ".bak_original";
-                    if (File.Exists(text2))
+                    File.SetAttributes(loader, FileAttributes.Normal);
+                    File.Delete(loader);
+                    string original = loader + ".bak_original";
+                    if (File.Exists(original))
                     {
-                        File.Move(text2, text);
+                        File.Move(original, loader);
                     }
 
                     _logger.Info("The old mod proxy (dwmapi.dll) was removed from the game folder.");
                 }
 
-                string[] array;
-                array = new string[2]
+                string[] oldFiles =
                 {
                     Path.Combine(win64, "dgrp_launch.txt"),
                     Path.Combine(win64, "DaysGoneMP", "dgmp_core.dll")
                 };
-                for (int i = 0; i < array.Length; i++)
+                foreach (string oldFile in oldFiles)
                 {
-                    string text3;
-                    text3 = array[i];
-                    if (File.Exists(text3))
+                    if (File.Exists(oldFile))
                     {
-                        File.Delete(text3);
-                        _logger.Info("Removed the old file '" + text3 + "'.");
+                        File.Delete(oldFile);
+                        _logger.Info("Removed the old file '" + oldFile + "'.");
                     }
                 }
             }
@@ -222,37 +195,28 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         private async Task PrepareAsync(string gameRoot, CancellationToken cancellationToken)
         {
-            string text;
-            text = Path.Combine(ValleNor.Launcher.Infrastructure.AppPaths.DgmpDirectory, "prepare.ps1");
-            ProcessStartInfo processStartInfo;
-            processStartInfo = new ProcessStartInfo("powershell.exe")
+            string script = Path.Combine(AppPaths.DgmpDirectory, "prepare.ps1");
+            ProcessStartInfo processStartInfo = new ProcessStartInfo("powershell.exe")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                WorkingDirectory = ValleNor.Launcher.Infrastructure.AppPaths.DgmpDirectory
+                WorkingDirectory = AppPaths.DgmpDirectory
             };
-            string[] array;
-            array = new string[7] { "-NoProfile", "-ExecutionPolicy", "Bypass", "-File", text, "-GameRoot", gameRoot };
-            for (int i = 0; i < array.Length; i++)
+            foreach (string argument in new[] { "-NoProfile", "-ExecutionPolicy", "Bypass", "-File", script, "-GameRoot", gameRoot })
             {
-                string item;
-                item = array[i];
-                processStartInfo.ArgumentList.Add(item);
+                processStartInfo.ArgumentList.Add(argument);
             }
 
-            Process process;
-            process = Process.Start(processStartInfo) ?? throw new InvalidOperationException("Не удалось запустить PowerShell.");
+            using Process process = Process.Start(processStartInfo) ?? throw new InvalidOperationException("Не удалось запустить PowerShell.");
             try
             {
                 await process.WaitForExitAsync(cancellationToken);
                 if (process.ExitCode != 0)
                 {
-                    string detail;
-                    detail = string.Empty;
+                    string detail = string.Empty;
                     try
                     {
-                        string logPath;
-                        logPath = Path.Combine(ValleNor.Launcher.Infrastructure.AppPaths.DgmpDirectory, "logs", "prepare-error.log");
+                        string logPath = Path.Combine(AppPaths.DgmpDirectory, "logs", "prepare-error.log");
                         if (File.Exists(logPath))
                         {
                             detail = File.ReadAllText(logPath).Trim().Split('\n')[0].Trim();
@@ -270,36 +234,29 @@ namespace ValleNor.Launcher.Services.DaysGone
                 process.Kill(entireProcessTree: true);
                 throw;
             }
-            finally
-            {
-                process?.Dispose();
-            }
         }
 
         private void StartGame(string host, int port, string nick, string fallbackTicket)
         {
-            string text;
-            text = Path.Combine(ValleNor.Launcher.Infrastructure.AppPaths.DgmpDirectory, "runtime", "BendGame", "Binaries", "Win64", "DaysGone.exe");
-            if (!File.Exists(text))
+            string gameExe = Path.Combine(AppPaths.DgmpDirectory, "runtime", "BendGame", "Binaries", "Win64", "DaysGone.exe");
+            if (!File.Exists(gameExe))
             {
-                throw new IOException("Копия игры не собрана: нет " + text);
+                throw new IOException("Копия игры не собрана: нет " + gameExe);
             }
 
-            ProcessStartInfo processStartInfo;
-            processStartInfo = new ProcessStartInfo(text, "-NoSplash -NoMovies")
+            ProcessStartInfo processStartInfo = new ProcessStartInfo(gameExe, "-NoSplash -NoMovies")
             {
                 UseShellExecute = false,
-                WorkingDirectory = Path.GetDirectoryName(text)
+                WorkingDirectory = Path.GetDirectoryName(gameExe)
             };
-            processStartInfo.Environment["DGMP_ROOT"] = ValleNor.Launcher.Infrastructure.AppPaths.DgmpDirectory;
+            processStartInfo.Environment["DGMP_ROOT"] = AppPaths.DgmpDirectory;
             processStartInfo.Environment["SteamAppId"] = "1259420";
             processStartInfo.Environment["SteamGameId"] = "1259420";
             processStartInfo.Environment["DGMP_CONNECT"] = $"{host}:{port}";
             processStartInfo.Environment["DGMP_NICK"] = nick;
             processStartInfo.Environment["DGMP_LANG"] = "ru";
             processStartInfo.Environment["DGMP_SITE_TICKET"] = fallbackTicket;
-            Process process;
-            process = Process.Start(processStartInfo);
+            Process? process = Process.Start(processStartInfo);
             if (process == null)
             {
                 _ticketHandoff.Close();
@@ -311,7 +268,7 @@ namespace ValleNor.Launcher.Services.DaysGone
                 {
                     _ticketHandoff.Close();
                     process.Dispose();
-                    this.GameExited?.Invoke();
+                    GameExited?.Invoke();
                 };
             }
 
@@ -340,28 +297,27 @@ namespace ValleNor.Launcher.Services.DaysGone
                 File.Copy(source, target, overwrite: true);
                 return;
             }
-            catch (Exception ex2) when (ex2 is UnauthorizedAccessException || ex2 is IOException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
             {
-                _logger.Warning($"Still cannot overwrite '{target}' ({ex2.Message}); moving the old file aside.");
+                _logger.Warning($"Still cannot overwrite '{target}' ({ex.Message}); moving the old file aside.");
             }
 
-            string text;
-            text = target + ".old";
+            string aside = target + ".old";
             try
             {
-                if (File.Exists(text))
+                if (File.Exists(aside))
                 {
-                    File.Delete(text);
+                    File.Delete(aside);
                 }
             }
-            catch (Exception ex3) when (ex3 is UnauthorizedAccessException || ex3 is IOException)
+            catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
             {
-                text = target + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".old";
+                aside = target + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".old";
             }
 
-            File.Move(target, text);
+            File.Move(target, aside);
             File.Copy(source, target, overwrite: false);
-            _logger.Info($"Replaced '{target}' by moving the old file to '{Path.GetFileName(text)}'.");
+            _logger.Info($"Replaced '{target}' by moving the old file to '{Path.GetFileName(aside)}'.");
         }
 
         private static bool IsOurOldLoader(string path)
@@ -371,54 +327,41 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         private static bool SameContent(string a, string b)
         {
-            FileInfo fileInfo;
-            fileInfo = new FileInfo(a);
-            FileInfo fileInfo2;
-            fileInfo2 = new FileInfo(b);
-            if (fileInfo.Length != fileInfo2.Length)
+            FileInfo first = new FileInfo(a);
+            FileInfo second = new FileInfo(b);
+            if (first.Length != second.Length)
             {
                 return false;
             }
 
-            SHA256 sHA;
-            sHA = SHA256.Create();
-            try
-            {
-                using FileStream inputStream = fileInfo.OpenRead();
-                using FileStream inputStream2 = fileInfo2.OpenRead();
-                return sHA.ComputeHash(inputStream).AsSpan().SequenceEqual(sHA.ComputeHash(inputStream2));
-            }
-            finally
-            {
-                sHA?.Dispose();
-            }
+            using SHA256 sha = SHA256.Create();
+            using FileStream firstStream = first.OpenRead();
+            using FileStream secondStream = second.OpenRead();
+            return sha.ComputeHash(firstStream).AsSpan().SequenceEqual(sha.ComputeHash(secondStream));
         }
 
         public static bool TrySplitAddress(string address, out string host, out int port)
         {
             host = string.Empty;
             port = 7777;
-            string[] array;
-            array = address.Split(':');
-            int num;
-            if (array.Length < 1 || array.Length > 2 || array[0].Length == 0)
+            string[] parts = address.Split(':');
+            if (parts.Length < 1 || parts.Length > 2 || parts[0].Length == 0)
             {
                 return false;
             }
 
-            host = array[0];
-            if (array.Length == 1)
+            host = parts[0];
+            if (parts.Length == 1)
             {
                 return true;
             }
 
-            if (!int.TryParse(array[1], out port))
+            if (!int.TryParse(parts[1], out port))
             {
                 return false;
             }
 
-            num = port;
-            return num > 0 && num < 65536;
+            return port > 0 && port < 65536;
         }
     }
 }
