@@ -1,18 +1,18 @@
 using System.Text.RegularExpressions;
+using ValleNor.Launcher.Infrastructure;
 
 namespace ValleNor.Launcher.Services.DaysGone
 {
     public static partial class DaysGoneServer
     {
-        private static string SavedFile => Path.Combine(ValleNor.Launcher.Infrastructure.AppPaths.LauncherDirectory, "daysgone_server.txt");
+        private static string SavedFile => Path.Combine(AppPaths.LauncherDirectory, "daysgone_server.txt");
 
         [GeneratedRegex("^[A-Za-z0-9][A-Za-z0-9.\\-]{0,252}(:\\d{1,5})?$")]
         private static partial Regex AddressPattern();
 
         public static string Resolve()
         {
-            string saved;
-            saved = ReadSaved();
+            string? saved = ReadSaved();
             if (saved == null || !IsValid(saved))
             {
                 return "203.0.113.10:7777";
@@ -25,31 +25,27 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         public static bool IsValid(string text)
         {
-            string text2;
-            text2 = text.Trim();
-            if (!AddressPattern().IsMatch(text2))
+            string trimmed = text.Trim();
+            if (!AddressPattern().IsMatch(trimmed))
             {
                 return false;
             }
 
-            int num;
-            num = text2.LastIndexOf(':');
-            if (num < 0)
+            int colon = trimmed.LastIndexOf(':');
+            if (colon < 0)
             {
                 return true;
             }
 
-            int result;
-            return int.TryParse(text2.Substring(num + 1), out result) && result >= 1 && result <= 65535;
+            return int.TryParse(trimmed.Substring(colon + 1), out int port) && port >= 1 && port <= 65535;
         }
 
         public static bool TrySave(string text)
         {
-            string text2;
-            text2 = (text ?? string.Empty).Trim();
+            string trimmed = (text ?? string.Empty).Trim();
             try
             {
-                if (text2.Length == 0)
+                if (trimmed.Length == 0)
                 {
                     if (File.Exists(SavedFile))
                     {
@@ -59,13 +55,13 @@ namespace ValleNor.Launcher.Services.DaysGone
                     return true;
                 }
 
-                if (!IsValid(text2))
+                if (!IsValid(trimmed))
                 {
                     return false;
                 }
 
-                Directory.CreateDirectory(ValleNor.Launcher.Infrastructure.AppPaths.LauncherDirectory);
-                File.WriteAllText(SavedFile, text2);
+                Directory.CreateDirectory(AppPaths.LauncherDirectory);
+                File.WriteAllText(SavedFile, trimmed);
                 return true;
             }
             catch (IOException)
@@ -82,13 +78,13 @@ namespace ValleNor.Launcher.Services.DaysGone
         {
             if (!value.Contains(':'))
             {
-                return $"{value}:{7777}";
+                return $"{value}:7777";
             }
 
             return value;
         }
 
-        private static string ReadSaved()
+        private static string? ReadSaved()
         {
             try
             {
@@ -97,9 +93,8 @@ namespace ValleNor.Launcher.Services.DaysGone
                     return null;
                 }
 
-                string text;
-                text = File.ReadAllText(SavedFile).Trim();
-                return (text.Length != 0) ? text : null;
+                string text = File.ReadAllText(SavedFile).Trim();
+                return text.Length != 0 ? text : null;
             }
             catch (IOException)
             {

@@ -10,27 +10,25 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         public static string From(string accountName)
         {
-            StringBuilder stringBuilder;
-            stringBuilder = new StringBuilder();
-            int num;
-            num = 0;
-            foreach (Rune item in (accountName ?? string.Empty).Trim().EnumerateRunes())
+            StringBuilder nick = new StringBuilder();
+            int length = 0;
+            foreach (Rune rune in (accountName ?? string.Empty).Trim().EnumerateRunes())
             {
-                if (num == 24)
+                if (length == MaxLength)
                 {
                     break;
                 }
 
-                stringBuilder.Append(IsAllowed(item) ? item.ToString() : "_");
-                num++;
+                nick.Append(IsAllowed(rune) ? rune.ToString() : "_");
+                length++;
             }
 
-            for (; num < 3; num++)
+            for (; length < MinLength; length++)
             {
-                stringBuilder.Append('_');
+                nick.Append('_');
             }
 
-            return stringBuilder.ToString();
+            return nick.ToString();
         }
 
         private static bool IsAllowed(Rune rune)

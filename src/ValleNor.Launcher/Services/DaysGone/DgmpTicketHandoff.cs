@@ -50,8 +50,7 @@ namespace ValleNor.Launcher.Services.DaysGone
                     return;
                 }
 
-                HttpListener listener;
-                listener = new HttpListener();
+                HttpListener listener = new HttpListener();
                 listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
                 listener.Start();
                 _listener = listener;
@@ -81,15 +80,14 @@ namespace ValleNor.Launcher.Services.DaysGone
                     break;
                 }
 
-                HandleAsync(context);
+                _ = HandleAsync(context);
             }
         }
 
         private void StopLocked()
         {
             _issueTicket = null;
-            HttpListener? listener;
-            listener = _listener;
+            HttpListener? listener = _listener;
             _listener = null;
             try
             {

@@ -1,16 +1,18 @@
+using Microsoft.Win32;
+using ValleNor.Launcher.Infrastructure;
+
 namespace ValleNor.Launcher.Services.DaysGone
 {
     public static class GameLocation
     {
-        private static string SavedPathFile => Path.Combine(ValleNor.Launcher.Infrastructure.AppPaths.LauncherDirectory, "daysgone_path.txt");
+        private static string SavedPathFile => Path.Combine(AppPaths.LauncherDirectory, "daysgone_path.txt");
 
         public static string? Resolve()
         {
-            string text;
-            text = ReadSaved();
-            if (text != null && IsValidWin64(text))
+            string? saved = ReadSaved();
+            if (saved != null && IsValidWin64(saved))
             {
-                return text;
+                return saved;
             }
 
             return SteamGameLocator.FindWin64Directory();
@@ -18,18 +20,16 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         public static string Describe()
         {
-            string saved;
-            saved = ReadSaved();
+            string? saved = ReadSaved();
             if (saved != null && IsValidWin64(saved))
             {
                 return saved + "  (выбрана вручную)";
             }
 
-            string text;
-            text = SteamGameLocator.FindWin64Directory();
-            if (text != null)
+            string? found = SteamGameLocator.FindWin64Directory();
+            if (found != null)
             {
-                return text + "  (найдена в Steam)";
+                return found + "  (найдена в Steam)";
             }
 
             if (saved != null)
@@ -61,8 +61,7 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         public static (string? Win64, string? Error) Pick()
         {
-            Microsoft.Win32.OpenFileDialog dialog;
-            dialog = new Microsoft.Win32.OpenFileDialog();
+            OpenFileDialog dialog = new OpenFileDialog();
             dialog.Title = "Укажите DaysGone.exe";
             dialog.Filter = "Days Gone (DaysGone.exe)|DaysGone.exe|Все файлы|*.*";
             dialog.CheckFileExists = true;
@@ -71,8 +70,7 @@ namespace ValleNor.Launcher.Services.DaysGone
                 return (Win64: null, Error: null);
             }
 
-            string directoryName;
-            directoryName = Path.GetDirectoryName(dialog.FileName)!;
+            string? directoryName = Path.GetDirectoryName(dialog.FileName);
             if (directoryName == null || !File.Exists(Path.Combine(directoryName, "DaysGone.exe")))
             {
                 return (Win64: null, Error: "Выберите файл DaysGone.exe");
@@ -85,7 +83,7 @@ namespace ValleNor.Launcher.Services.DaysGone
 
             try
             {
-                Directory.CreateDirectory(ValleNor.Launcher.Infrastructure.AppPaths.LauncherDirectory);
+                Directory.CreateDirectory(AppPaths.LauncherDirectory);
                 File.WriteAllText(SavedPathFile, directoryName);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -103,8 +101,7 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         public static string? Ask()
         {
-            Microsoft.Win32.OpenFileDialog dialog;
-            dialog = new Microsoft.Win32.OpenFileDialog();
+            OpenFileDialog dialog = new OpenFileDialog();
             dialog.Title = "Укажите DaysGone.exe";
             dialog.Filter = "Days Gone (DaysGone.exe)|DaysGone.exe|Все файлы|*.*";
             dialog.CheckFileExists = true;
@@ -113,8 +110,7 @@ namespace ValleNor.Launcher.Services.DaysGone
                 return null;
             }
 
-            string directoryName;
-            directoryName = Path.GetDirectoryName(dialog.FileName)!;
+            string? directoryName = Path.GetDirectoryName(dialog.FileName);
             if (directoryName == null || !IsValidWin64(directoryName))
             {
                 return null;
@@ -122,7 +118,7 @@ namespace ValleNor.Launcher.Services.DaysGone
 
             try
             {
-                Directory.CreateDirectory(ValleNor.Launcher.Infrastructure.AppPaths.LauncherDirectory);
+                Directory.CreateDirectory(AppPaths.LauncherDirectory);
                 File.WriteAllText(SavedPathFile, directoryName);
             }
             catch (IOException)

@@ -7,13 +7,12 @@ namespace ValleNor.Launcher.Services.DaysGone
     {
         public static string? FindWin64Directory()
         {
-            string text;
-            foreach (string item in EnumerateLibraries())
+            foreach (string library in EnumerateLibraries())
             {
-                text = Path.Combine(item, "steamapps", "common", "Days Gone", "BendGame\\Binaries\\Win64\\DaysGone.exe");
-                if (File.Exists(text))
+                string gameExe = Path.Combine(library, "steamapps", "common", "Days Gone", "BendGame\\Binaries\\Win64\\DaysGone.exe");
+                if (File.Exists(gameExe))
                 {
-                    return Path.GetDirectoryName(text);
+                    return Path.GetDirectoryName(gameExe);
                 }
             }
 
@@ -22,17 +21,16 @@ namespace ValleNor.Launcher.Services.DaysGone
 
         private static IEnumerable<string> EnumerateLibraries()
         {
-            using RegistryKey steamKey = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam");
-            if (!(steamKey?.GetValue("SteamPath") is string text) || string.IsNullOrWhiteSpace(text))
+            using RegistryKey? steamKey = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam");
+            if (steamKey?.GetValue("SteamPath") is not string steamPath || string.IsNullOrWhiteSpace(steamPath))
             {
                 yield break;
             }
 
-            text = Path.GetFullPath(text);
-            yield return text;
-            string path;
-            path = Path.Combine(text, "steamapps", "libraryfolders.vdf");
-            if (!File.Exists(path))
+            steamPath = Path.GetFullPath(steamPath);
+            yield return steamPath;
+            string libraryFolders = Path.Combine(steamPath, "steamapps", "libraryfolders.vdf");
+            if (!File.Exists(libraryFolders))
             {
                 yield break;
             }
@@ -40,16 +38,16 @@ namespace ValleNor.Launcher.Services.DaysGone
             string input;
             try
             {
-                input = File.ReadAllText(path);
+                input = File.ReadAllText(libraryFolders);
             }
             catch (IOException)
             {
                 yield break;
             }
 
-            foreach (Match item in LibraryPathRegex().Matches(input))
+            foreach (Match match in LibraryPathRegex().Matches(input))
             {
-                yield return item.Groups[1].Value.Replace("\\\\", "\\");
+                yield return match.Groups[1].Value.Replace("\\\\", "\\");
             }
         }
 
