@@ -85,10 +85,10 @@ public sealed class GameLaunchService
         }
         catch (System.Net.HttpListenerException exception)
         {
-            _logger.Error($"Join ticket handoff could not listen on 127.0.0.1:{47800}.", exception);
+            _logger.Error($"Join ticket handoff could not listen on 127.0.0.1:{JoinTicketHandoff.Port}.", exception);
             _dialogService.Show(
                 "Порт занят",
-                $"Лаунчеру нужен локальный порт {47800}, но его занимает другая программа. Закройте её и попробуйте снова.",
+                $"Лаунчеру нужен локальный порт {JoinTicketHandoff.Port}, но его занимает другая программа. Закройте её и попробуйте снова.",
                 DialogType.Error);
             return null;
         }

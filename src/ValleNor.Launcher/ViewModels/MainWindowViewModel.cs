@@ -54,10 +54,8 @@ public sealed class MainWindowViewModel : BaseViewModel
         _dialogService = new LauncherDialogService();
         _navigationService = new NavigationService();
 
-        var settingsService = new SettingsService(_logger);
-        _settingsService = settingsService;
-        var newsService = new NewsService(_logger);
-        _newsService = newsService;
+        _settingsService = new SettingsService(_logger);
+        _newsService = new NewsService(_logger);
 
         Toast = new ToastModel();
         User = new UserModel();
@@ -104,14 +102,14 @@ public sealed class MainWindowViewModel : BaseViewModel
 
         // Settings are read synchronously, so the pages are built with the
         // real values from the start.
-        Settings = Task.Run(async () => await settingsService.LoadAsync())
+        Settings = Task.Run(async () => await _settingsService.LoadAsync())
                        .GetAwaiter()
                        .GetResult();
         Reveal.Enabled = Settings.AnimationsEnabled;
         Server = new ServerStatusModel();
         LoginPage = new LoginViewModel(_accounts, _logger);
 
-        var newsItems = Task.Run(async () => await newsService.LoadLocalAsync()).GetAwaiter().GetResult();
+        var newsItems = Task.Run(async () => await _newsService.LoadLocalAsync()).GetAwaiter().GetResult();
 
         NavigateCommand = new RelayCommand(parameter =>
         {
@@ -192,7 +190,7 @@ public sealed class MainWindowViewModel : BaseViewModel
         GamesPage = new GamesPageViewModel(gameCatalog, Server, HomePage, ServersPage);
 
         SettingsPage = new SettingsPageViewModel(
-            settingsService,
+            _settingsService,
             Settings,
             Server,
             User,
@@ -241,7 +239,7 @@ public sealed class MainWindowViewModel : BaseViewModel
 
         _newsRefresh = new RefreshLoop(async cancellationToken =>
         {
-            var fetched = await newsService.FetchFromSiteAsync(cancellationToken);
+            var fetched = await _newsService.FetchFromSiteAsync(cancellationToken);
 
             if (fetched is null)
             {

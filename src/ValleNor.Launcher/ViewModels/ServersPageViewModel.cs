@@ -15,7 +15,7 @@ public sealed class ServersPageViewModel : BaseViewModel
         Action<string> notify)
     {
         Server = server;
-        Servers = new System.Collections.ObjectModel.ObservableCollection<ServerStatusModel> { server };
+        Servers = new ObservableCollection<ServerStatusModel> { server };
         _notify = notify;
         RefreshCommand = refreshCommand;
         PlayCommand = playCommand;

@@ -1,4 +1,3 @@
-using System.Buffers;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -29,7 +28,7 @@ public sealed class SettingsPageViewModel : BaseViewModel
     private readonly Action<string> _notify;
     private readonly Action _scaleChanged;
     private readonly Action<bool> _discordPresenceChanged;
-    private readonly AutostartService _autostart = new();
+    private readonly AutostartService _autostartService = new();
     private bool _autoStart;
     private bool _minimizeOnLaunch;
     private bool _discordPresence;
@@ -160,7 +159,7 @@ public sealed class SettingsPageViewModel : BaseViewModel
             if (_autoStart == value) return;
             try
             {
-                _autostart.Set(value);
+                _autostartService.Set(value);
             }
             catch (Exception exception) when (exception is UnauthorizedAccessException or System.Security.SecurityException or InvalidOperationException)
             {
@@ -254,7 +253,7 @@ public sealed class SettingsPageViewModel : BaseViewModel
     {
         try
         {
-            return _autostart.IsEnabled();
+            return _autostartService.IsEnabled();
         }
         catch (Exception exception) when (exception is UnauthorizedAccessException or System.Security.SecurityException)
         {
@@ -333,7 +332,7 @@ public sealed class SettingsPageViewModel : BaseViewModel
 
         try
         {
-            System.Windows.Clipboard.SetText(report);
+            Clipboard.SetText(report);
             _notify("Сведения скопированы — отправьте их в поддержку");
         }
         catch (COMException)
